@@ -729,7 +729,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                         {
                             string strAccount = strGetAdProperty(de, "samAccountName");
                             CRecipient sipAddress =
-                                new CRecipient(strADDN, strName, strAccount, strUri);
+                                new CRecipient(strADDN, strAccount, strName, strUri);
 
                             aMemberList.Add(strLower, sipAddress);
                             vLog(RoutineName, "aMembers.Add completed successfully");

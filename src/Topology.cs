@@ -30,7 +30,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
         {
             if (CDiagnostics.RtcVersion == CDiagnostics.RtcServerVersion.LyncServer2010) return new CTopologyLync();
             else
-            if (CDiagnostics.RtcVersion == CDiagnostics.RtcServerVersion.LcsServer2005) return new CTopologyOcs();
+            if (CDiagnostics.RtcVersion == CDiagnostics.RtcServerVersion.LCS) return new CTopologyOcs();
 
             throw new Exception("Unsupported version");
         }
@@ -369,5 +369,60 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
             }
         }
 
+    }//end class
+
+    public class CTopologyLync : CTopology
+    {
+        private static void vLog(string s1)
+        {
+            try { CTrace.vLogMaster("TopologyLync", s1); }
+            catch { }
+        }
+
+        /// <summary>
+        /// Exports the topology with the Lync PowerShell module into the log folder, then saves it
+        /// to the Topology.xml path CTopologyOcs writes. Nothing reads the pool fields for Lync, so
+        /// nothing is parsed.
+        /// </summary>
+        public override void Fetch()
+        {
+            try
+            {
+                string strRunTimeVersion;
+                FileVersionInfo fviPowershellExe;
+                // Without PowerShell the file info is null, and the catch logs the failure.
+                CDiagnostics.hrGetPowershellVersion(out strRunTimeVersion, out fviPowershellExe);
+                vLog("Fetch() Powershell.exe Path: " + fviPowershellExe.FileName);
+
+                string strXmlPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Fabrikam Works\psIMAlert\log\Topology-Lync-" + DateTime.Now.ToString("yyyyMMddhhmmss") + ".xml";
+                string strCommand = "-NoProfile -NonInteractive -Command \"Import-Module Lync; Get-CsTopology -AsXml | Out-File '" + strXmlPath + "'\"";
+
+                ProcessStartInfo processStartInfo = new ProcessStartInfo(fviPowershellExe.FileName, strCommand);
+                processStartInfo.CreateNoWindow = true;
+                processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                processStartInfo.UseShellExecute = false;
+                processStartInfo.RedirectStandardOutput = true;
+                processStartInfo.RedirectStandardError = true;
+
+                Process process = Process.Start(processStartInfo);
+                vLog("Fetch() Process Id: " + process.Id);
+                string strOutput = process.StandardOutput.ReadToEnd();
+                string strError = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                vLog("Fetch() Powershell.exe Outcome: " + process.ExitCode);
+                vLog("Fetch() Powershell.exe StdOut: " + strOutput);
+                vLog("Fetch() Powershell.exe StdErr: " + strError);
+
+                string strPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) +
+                                 "\\" + "Fabrikam Works" +
+                                 "\\" + ProgramDeploy.strApplicationName +
+                                 "\\" + "Topology.xml";
+                File.WriteAllText(strPath, File.ReadAllText(strXmlPath));
+            }
+            catch (Exception exp)
+            {
+                vLog("Fetch() Failed to export topology to XML file. Exception. More information: " + exp);
+            }
+        }
     }//end class
 }//end namespace

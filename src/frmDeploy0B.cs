@@ -124,7 +124,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
 
                 // For OCS 2007 R2 host, check if Std Edition. We will allow user to do pools
                 // later.
-                if (uiRtcVer == CDiagnostics.RtcServerVersion.OcsServer2007R2)
+                if (uiRtcVer == CDiagnostics.RtcServerVersion.OCS2007R2)
                 {
                     string strPoolName, strPoolBackEnd;
                     string strPoolDomainFQDN, strPoolFunctionality;
