@@ -502,6 +502,8 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                        CTrace.bRollOverLogsOnInit = true;
                        CTrace.strLogFName = _strLogPath + "\\Uninstall.log";
                        CTrace.hrInit();
+                       CTrace.vLogMasterFlushToDisk();
+                       CTrace.hrShutdown();
                        return;
                    }
                }
@@ -537,6 +539,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
             }
 
             CTrace.vLogMasterFlushToDisk();
+            CTrace.hrShutdown();
        }
     }
 }

@@ -106,11 +106,9 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
         }
         
         /// <summary>
-        /// This hides the base Fetch rather than overriding it. It runs only when called through a
-        /// CTopologyOcs reference; a CTopology reference runs the base version, which only logs.
         /// Order matters: parse needs strXml from the export, and save writes that same text.
         /// </summary>
-        public new void Fetch()
+        public override void Fetch()
         {
             vGetTopology();
             vParse();

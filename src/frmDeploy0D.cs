@@ -227,6 +227,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
             this.btnViewLog.TabIndex = 2;
             this.btnViewLog.Text = "&View Log";
             this.btnViewLog.UseVisualStyleBackColor = true;
+            this.btnViewLog.Click += new System.EventHandler(this.btnViewLog_Click);
             // 
             // frmDeploy0D
             // 
@@ -551,11 +552,13 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
 
                     string strPath = strProgramPath + strFileName;
                     // The configuration tool's presence is the only success test. When it is
-                    // missing, the bar turns red, View Log appears and Next stays disabled.
+                    // missing, the bar turns red, View Log and the failure line appear and Next
+                    // stays disabled.
                     if (!File.Exists(strPath))
                     {
                         pbInstalling.ForeColor = Color.Red;
                         btnViewLog.Visible = true;
+                        label3.Visible = true;
                         return;
                     }
 
@@ -1110,6 +1113,24 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
         /// </summary>
         private void btnCancel_Click(object sender, EventArgs e)
         {
+        }
+
+        /// <summary>
+        /// View Log: opens the trace log in Notepad, as the prerequisite page does.
+        /// </summary>
+        private void btnViewLog_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                ProcessStartInfo p = new ProcessStartInfo("notepad.exe", CTrace.strLogFName);
+                p.WorkingDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System);
+                p.UseShellExecute = false;
+                Process.Start(p);
+            }
+            catch (Exception exc)
+            {
+                MessageBox.Show(" " + exc + " " + exc.Message);
+            }
         }
 
         /// <summary>
