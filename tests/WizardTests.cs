@@ -1,0 +1,255 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Windows.Forms;
+using NUnit.Framework;
+using Setup_psIMAlert_1_0_Std_x64_ENU;
+
+namespace Setup.Tests
+{
+    /// <summary>
+    /// The wizard's pages, opened in this process as the welcome page opens them. No test reaches
+    /// a path that calls Environment.Exit.
+    /// </summary>
+    [TestFixture]
+    public class WizardTests
+    {
+        // ProgramDeploy.strProduceCode
+        const string strProductCode = "{CE68D362-C3A8-4BEC-BE64-F92C9E6215D9}";
+        const string strNoServer = "Local server does not have Microsoft Lync Server or OCS installed.";
+        const string strNoPowershell = "Powershell is not installed.";
+        const string strNoStandardEdition = "Local host does not have OCS 2007 R2 Standard Edition .";
+        const string strNoUcma = "'Microsoft Unified Communications Managed API' is not installed.";
+        const string strNoCoreComponents = "Microsoft Lync Server 2010, Core Components' are not installed.";
+        static readonly string strToolDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "/Northwind Software/psIMAlert";
+
+        string strTempDir;
+
+        [SetUp]
+        public void SetUp()
+        {
+            strTempDir = TestHelpers.strNewTempDir();
+            TestHelpers.vForgetRtcSrvExe();
+        }
+
+        [TearDown]
+        public void TearDown()
+        {
+            TestHelpers.vDeleteKey(TestHelpers.strRtcSrvKey);
+            TestHelpers.vDeleteKey(TestHelpers.strPowerShellKey);
+            TestHelpers.vDeleteKey(TestHelpers.strUninstallKey + strProductCode);
+            Directory.Delete(strTempDir, true);
+            TestHelpers.vForgetRtcSrvExe();
+        }
+
+        static List<string> lstFindings()
+        {
+            TestHelpers.vForgetRtcSrvExe();
+            using (frmDeploy0B frm = new frmDeploy0B())
+            {
+                frm.Show();
+                List<string> lst = new List<string>();
+                foreach (DataRow dr in frmDeploy0B.dtExceptions.Rows)
+                {
+                    lst.Add((string)dr["Exception"]);
+                }
+                frm.Close();
+                return lst;
+            }
+        }
+
+        /// <summary>Shows the install page and waits for its install thread to reach vFinished.</summary>
+        static frmDeploy0D frmInstall()
+        {
+            frmDeploy0D frm = new frmDeploy0D();
+            frm.Show();
+            Assert.IsTrue(TestHelpers.bPumpUntil(() =>
+                TestHelpers.ctl<Button>(frm, "btnNext").Visible || TestHelpers.ctl<Button>(frm, "btnViewLog").Visible, 60),
+                "install thread did not finish");
+            return frm;
+        }
+
+        [Test]
+        public void Welcome_NextOpensPrerequisitesAndNonOkEndsWizard()
+        {
+            int iRows = -1;
+            Timer tmr = new Timer();
+            tmr.Interval = 200;
+            tmr.Tick += delegate
+            {
+                foreach (Form frmOpen in Application.OpenForms)
+                {
+                    if (frmOpen is frmDeploy0B)
+                    {
+                        tmr.Stop();
+                        iRows = TestHelpers.ctl<DataGridView>(frmOpen, "dgvStatus").Rows.Count;
+                        frmOpen.DialogResult = DialogResult.Cancel;
+                        return;
+                    }
+                }
+            };
+
+            frmDeploy01 frm = new frmDeploy01();
+            frm.Show();
+            tmr.Start();
+            TestHelpers.ctl<Button>(frm, "btnNext").PerformClick();
+            tmr.Dispose();
+
+            Assert.Greater(iRows, 0, "prerequisite page with its findings was not shown");
+            Assert.IsTrue(frm.IsDisposed, "the wizard did not end");
+        }
+
+        [Test]
+        public void Prerequisites_ListMissingServerAndPowershellThenOcsStandardEdition()
+        {
+            List<string> lst = lstFindings();
+            CollectionAssert.Contains(lst, strNoServer);
+            CollectionAssert.Contains(lst, strNoPowershell);
+            CollectionAssert.DoesNotContain(lst, strNoStandardEdition);
+
+            TestHelpers.vSetKey(TestHelpers.strRtcSrvKey, "ImagePath", "\"" + TestHelpers.strBuildExe(strTempDir, "Office Communications Server 2007 R2") + "\"");
+            TestHelpers.vSetKey(TestHelpers.strPowerShellKey, "RuntimeVersion", "v2.0.50727", "ApplicationBase", TestHelpers.strFakesPath);
+            lst = lstFindings();
+            CollectionAssert.DoesNotContain(lst, strNoServer);
+            CollectionAssert.DoesNotContain(lst, strNoPowershell);
+            CollectionAssert.Contains(lst, strNoStandardEdition);
+        }
+
+        [Test]
+        public void Prerequisites_LyncNeedsUcmaAndCoreComponents()
+        {
+            TestHelpers.vSetKey(TestHelpers.strRtcSrvKey, "ImagePath", TestHelpers.strBuildExe(strTempDir, "Microsoft Lync Server 2010"));
+            List<string> lst = lstFindings();
+            CollectionAssert.Contains(lst, strNoUcma);
+            CollectionAssert.Contains(lst, strNoCoreComponents);
+            CollectionAssert.DoesNotContain(lst, strNoStandardEdition);
+
+            TestHelpers.vSetKey(TestHelpers.strUninstallKey + "TestUcma", "DisplayName", "Runtime of Microsoft Unified Communications Managed API 3.0");
+            TestHelpers.vSetKey(TestHelpers.strUninstallKey + "TestCoreComponents", "DisplayName", "Setup of Microsoft Lync Server 2010, Core Components (x64)");
+            try
+            {
+                lst = lstFindings();
+                CollectionAssert.DoesNotContain(lst, strNoUcma);
+                CollectionAssert.DoesNotContain(lst, strNoCoreComponents);
+            }
+            finally
+            {
+                TestHelpers.vDeleteKey(TestHelpers.strUninstallKey + "TestUcma");
+                TestHelpers.vDeleteKey(TestHelpers.strUninstallKey + "TestCoreComponents");
+            }
+        }
+
+        [Test]
+        public void Licence_NextNeedsAcceptanceAndBackAborts()
+        {
+            frmDeploy0C frm = new frmDeploy0C();
+            frm.Show();
+            frm.DialogResult = DialogResult.OK;
+            frm.Close();
+            Assert.IsFalse(frm.IsDisposed, "closed with OK before the terms were accepted");
+            TestHelpers.ctl<RadioButton>(frm, "optAccept").Checked = true;
+            frm.DialogResult = DialogResult.OK;
+            frm.Close();
+            Assert.IsTrue(frm.IsDisposed, "accepted terms did not let the page close");
+
+            frm = new frmDeploy0C();
+            frm.Show();
+            TestHelpers.ctl<Button>(frm, "btnBack").PerformClick();
+            Assert.AreEqual(DialogResult.Abort, frm.DialogResult);
+            Assert.IsTrue(frm.IsDisposed);
+        }
+
+        [Test]
+        public void Licence_ShowsLicenseRtfFromWorkingDirectory()
+        {
+            string strPath = Path.Combine(Environment.CurrentDirectory, "license.rtf");
+            File.WriteAllText(strPath, @"{\rtf1\ansi Terms from the test file.\par}");
+            try
+            {
+                using (frmDeploy0C frm = new frmDeploy0C())
+                {
+                    frm.Show();
+                    string strText = TestHelpers.ctl<RichTextBox>(frm, "richTextBox1").Text;
+                    StringAssert.Contains("Terms from the test file.", strText);
+                    StringAssert.DoesNotContain("SOFTWARE LICENSE TERMS", strText);
+                }
+            }
+            finally
+            {
+                File.Delete(strPath);
+            }
+        }
+
+        [Test]
+        public void Install_FailureShowsViewLogAndMessage()
+        {
+            using (frmDeploy0D frm = frmInstall())
+            {
+                Assert.IsTrue(TestHelpers.ctl<Button>(frm, "btnViewLog").Visible);
+                Assert.IsTrue(TestHelpers.ctl<Label>(frm, "label3").Visible);
+                Assert.IsFalse(TestHelpers.ctl<Button>(frm, "btnNext").Visible);
+            }
+        }
+
+        [Test]
+        public void Install_SuccessShowsNext()
+        {
+            bool bMadeDir = !Directory.Exists(strToolDir);
+            string strTool = strToolDir + "/Configure-psIMAlert-1-0-Std-x64-ENU.exe";
+            Directory.CreateDirectory(strToolDir);
+            File.WriteAllText(strTool, "");
+            try
+            {
+                using (frmDeploy0D frm = frmInstall())
+                {
+                    Button btnNext = TestHelpers.ctl<Button>(frm, "btnNext");
+                    Assert.IsTrue(btnNext.Visible && btnNext.Enabled);
+                    Assert.AreEqual(100, TestHelpers.ctl<ProgressBar>(frm, "pbInstalling").Value);
+                }
+            }
+            finally
+            {
+                File.Delete(strTool);
+                if (bMadeDir)
+                {
+                    Directory.Delete(strToolDir);
+                }
+            }
+        }
+
+        [Test]
+        public void Install_EarlierVersionIsRemovedAfterUpgrade()
+        {
+            TestHelpers.vSetKey(TestHelpers.strUninstallKey + strProductCode, "DisplayName", "psIMAlert", "DisplayVersion", "0.9.1");
+            string strCurrent = null, strThis = null;
+            Timer tmr = new Timer();
+            tmr.Interval = 200;
+            tmr.Tick += delegate
+            {
+                foreach (Form frmOpen in Application.OpenForms)
+                {
+                    frmUpgradeSoftware frmUpgrade = frmOpen as frmUpgradeSoftware;
+                    if (frmUpgrade != null)
+                    {
+                        tmr.Stop();
+                        strCurrent = frmUpgrade.txtCurrentVersion.Text;
+                        strThis = frmUpgrade.txtThisVersion.Text;
+                        TestHelpers.ctl<Button>(frmUpgrade, "btnUpgrade").PerformClick();
+                        return;
+                    }
+                }
+            };
+            tmr.Start();
+            using (frmDeploy0D frm = frmInstall())
+            {
+                tmr.Dispose();
+                Assert.AreEqual("0.9.1", strCurrent);
+                Assert.AreEqual(Application.ProductVersion, strThis);
+                Assert.IsTrue(TestHelpers.ctl<ProgressBar>(frm, "pbUninstall").Visible);
+                Assert.IsTrue(TestHelpers.ctl<Label>(frm, "lbRemoveSoftware").Visible);
+                Assert.IsTrue(TestHelpers.ctl<ProgressBar>(frm, "pbInstalling").Visible);
+            }
+        }
+    }
+}
