@@ -22,7 +22,7 @@ namespace Setup.Tests
         const string strNoStandardEdition = "Local host does not have OCS 2007 R2 Standard Edition .";
         const string strNoUcma = "'Microsoft Unified Communications Managed API' is not installed.";
         const string strNoCoreComponents = "Microsoft Lync Server 2010, Core Components' are not installed.";
-        static readonly string strToolDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "/Northwind Software/psIMAlert";
+        static readonly string strVendorDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "/Northwind Software";
 
         string strTempDir;
 
@@ -195,9 +195,9 @@ namespace Setup.Tests
         [Test]
         public void Install_SuccessShowsNext()
         {
-            bool bMadeDir = !Directory.Exists(strToolDir);
-            string strTool = strToolDir + "/Configure-psIMAlert-1-0-Std-x64-ENU.exe";
-            Directory.CreateDirectory(strToolDir);
+            bool bMadeDir = !Directory.Exists(strVendorDir);
+            string strTool = strVendorDir + "/psIMAlert/Configure-psIMAlert-1-0-Std-x64-ENU.exe";
+            Directory.CreateDirectory(strVendorDir + "/psIMAlert");
             File.WriteAllText(strTool, "");
             try
             {
@@ -213,7 +213,7 @@ namespace Setup.Tests
                 File.Delete(strTool);
                 if (bMadeDir)
                 {
-                    Directory.Delete(strToolDir);
+                    Directory.Delete(strVendorDir, true);
                 }
             }
         }
