@@ -70,34 +70,69 @@ namespace Setup.Tests
             return frm;
         }
 
-        [Test]
-        public void Welcome_NextOpensPrerequisitesAndNonOkEndsWizard()
+        /// <summary>
+        /// While a page runs modally, hands each open form to bAnswer every 200 ms; bAnswer returns
+        /// true when it answered one.
+        /// </summary>
+        static Timer tmrAnswer(Func<Form, bool> bAnswer)
         {
-            int iRows = -1;
             Timer tmr = new Timer();
             tmr.Interval = 200;
             tmr.Tick += delegate
             {
                 foreach (Form frmOpen in Application.OpenForms)
                 {
-                    if (frmOpen is frmDeploy0B)
+                    if (frmOpen.Visible && bAnswer(frmOpen))
                     {
-                        tmr.Stop();
-                        iRows = TestHelpers.ctl<DataGridView>(frmOpen, "dgvStatus").Rows.Count;
-                        frmOpen.DialogResult = DialogResult.Cancel;
                         return;
                     }
                 }
             };
+            tmr.Start();
+            return tmr;
+        }
 
+        [Test]
+        public void Welcome_NextOpensPrerequisitesAndNonOkEndsWizard()
+        {
+            int iRows = -1;
             frmDeploy01 frm = new frmDeploy01();
             frm.Show();
-            tmr.Start();
-            TestHelpers.ctl<Button>(frm, "btnNext").PerformClick();
-            tmr.Dispose();
+            using (tmrAnswer(frmOpen =>
+            {
+                if (!(frmOpen is frmDeploy0B)) return false;
+                iRows = TestHelpers.ctl<DataGridView>(frmOpen, "dgvStatus").Rows.Count;
+                frmOpen.DialogResult = DialogResult.Cancel;
+                return true;
+            }))
+            {
+                TestHelpers.ctl<Button>(frm, "btnNext").PerformClick();
+            }
 
             Assert.Greater(iRows, 0, "prerequisite page with its findings was not shown");
             Assert.IsTrue(frm.IsDisposed, "the wizard did not end");
+        }
+
+        [Test]
+        public void Welcome_BackOnLicenceShowsWelcomeAgain()
+        {
+            bool bLicenceShown = false;
+            frmDeploy01 frm = new frmDeploy01();
+            frm.Show();
+            using (tmrAnswer(frmOpen =>
+            {
+                if (frmOpen is frmDeploy0B) frmOpen.DialogResult = DialogResult.OK;
+                else if (frmOpen is frmDeploy0C) { bLicenceShown = true; frmOpen.DialogResult = DialogResult.Abort; }
+                else return false;
+                return true;
+            }))
+            {
+                TestHelpers.ctl<Button>(frm, "btnNext").PerformClick();
+            }
+
+            Assert.IsTrue(bLicenceShown, "licence page was not shown after prerequisites closed with OK");
+            Assert.IsTrue(frm.Visible && !frm.IsDisposed, "welcome page not shown again");
+            frm.Close();
         }
 
         [Test]
@@ -223,24 +258,15 @@ namespace Setup.Tests
         {
             TestHelpers.vSetKey(TestHelpers.strUninstallKey + strProductCode, "DisplayName", "psIMAlert", "DisplayVersion", "0.9.1");
             string strCurrent = null, strThis = null;
-            Timer tmr = new Timer();
-            tmr.Interval = 200;
-            tmr.Tick += delegate
+            Timer tmr = tmrAnswer(frmOpen =>
             {
-                foreach (Form frmOpen in Application.OpenForms)
-                {
-                    frmUpgradeSoftware frmUpgrade = frmOpen as frmUpgradeSoftware;
-                    if (frmUpgrade != null)
-                    {
-                        tmr.Stop();
-                        strCurrent = frmUpgrade.txtCurrentVersion.Text;
-                        strThis = frmUpgrade.txtThisVersion.Text;
-                        TestHelpers.ctl<Button>(frmUpgrade, "btnUpgrade").PerformClick();
-                        return;
-                    }
-                }
-            };
-            tmr.Start();
+                frmUpgradeSoftware frmUpgrade = frmOpen as frmUpgradeSoftware;
+                if (frmUpgrade == null) return false;
+                strCurrent = frmUpgrade.txtCurrentVersion.Text;
+                strThis = frmUpgrade.txtThisVersion.Text;
+                TestHelpers.ctl<Button>(frmUpgrade, "btnUpgrade").PerformClick();
+                return true;
+            });
             using (frmDeploy0D frm = frmInstall())
             {
                 tmr.Dispose();
