@@ -226,7 +226,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                             vLog("frmDeploy0B_Load() Warning: Known Ucma runtime version is not installed. ProductId = '{100B5297-413F-435B-8CBB-A3D21487C221}'");
                             vLog("frmDeploy0B_Load() About to list products where displayname is 'Microsoft Unified Communications Managed API'");
 
-                            DataRow[] drsUcma = dtInstalled.Select("DisplayName like'% Microsoft Unified Communications Managed API %'");
+                            DataRow[] drsUcma = dtInstalled.Select("DisplayName like'%Microsoft Unified Communications Managed API%'");
                             foreach (DataRow dr in drsUcma)
                             {
                                 vLog("frmDeploy0B_Load()                Product Id: " + dr["ProductId"].ToString());
@@ -267,7 +267,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                             vLog("frmDeploy0B_Load() Warning: Known Lync Core Components are not installed. ProductId='{9521B708-9D80-46A3-9E58-A74ACF4E343E}");
                             vLog("frmDeploy0B_Load() About to list products where displayname is 'Lync Core Components'");
 
-                            DataRow[] drsCCs = dtInstalled.Select("DisplayName like'% Microsoft Lync Server 2010, Core Components %'");
+                            DataRow[] drsCCs = dtInstalled.Select("DisplayName like'%Microsoft Lync Server 2010, Core Components%'");
                             foreach (DataRow dr in drsCCs)
                             {
                                 vLog("frmDeploy0B_Load()                Product Id: " + dr["ProductId"].ToString());

@@ -160,8 +160,8 @@ namespace Setup.Tests
             CollectionAssert.Contains(lst, strNoCoreComponents);
             CollectionAssert.DoesNotContain(lst, strNoStandardEdition);
 
-            TestHelpers.vSetKey(TestHelpers.strUninstallKey + "TestUcma", "DisplayName", "Runtime of Microsoft Unified Communications Managed API 3.0");
-            TestHelpers.vSetKey(TestHelpers.strUninstallKey + "TestCoreComponents", "DisplayName", "Setup of Microsoft Lync Server 2010, Core Components (x64)");
+            TestHelpers.vSetKey(TestHelpers.strUninstallKey + "TestUcma", "DisplayName", "Microsoft Unified Communications Managed API 4.0, Runtime");
+            TestHelpers.vSetKey(TestHelpers.strUninstallKey + "TestCoreComponents", "DisplayName", "Microsoft Lync Server 2010, Core Components");
             try
             {
                 lst = lstFindings();
