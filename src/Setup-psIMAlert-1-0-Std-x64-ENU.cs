@@ -98,12 +98,16 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                     // Wakes when evtRegChange is signalled or after 30 seconds, so the setting is
                     // re-read at least that often. Errors are swallowed so the loop never ends.
                     CTrace.evtRegChange.WaitOne(30000);
-                    // CreateSubKey opens the key, creating it if absent. When the value is
-                    // missing, bLogging keeps its current state.
-                    object o = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Eltera\ShadowBuddy").GetValue("LoggingEnabled");
-                    if (o != null)
+                    // OpenSubKey asks for read access only, so a standard user can read the
+                    // setting too. When the key or the value is missing, bLogging keeps its
+                    // current state.
+                    using (Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Eltera\ShadowBuddy"))
                     {
-                        bLogging = Boolean.Parse(o.ToString());
+                        object o = (rk != null) ? rk.GetValue("LoggingEnabled") : null;
+                        if (o != null)
+                        {
+                            bLogging = Boolean.Parse(o.ToString());
+                        }
                     }
                 }
                 catch (Exception)
@@ -419,8 +423,13 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                     vLastResortLog("vLogMasterToDisk", "Exception. More information: " + e.Message);
                 }
             }
+            // Entries queued during the last sleep are written before the thread ends.
+            vLogMasterFlushToDisk();
         }
 
+        // One flush at a time: the file length read below and the append that follows it are
+        // never interleaved with another thread's flush, so the offsets stay right.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void vLogMasterFlushToDisk()
         {
             string strWorkString = "";
@@ -457,16 +466,17 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                             {
                                 ArrayList al = (ArrayList)htStreamOffSetsMilestone[le.strMilestoneName];
                                 // Each offset is where this entry's line starts: the file length
-                                // before this flush plus the characters already built. For
-                                // example, with a 1000-long file and a first line of 60
-                                // characters, the second entry's offset is 1060.
-                                al.Add(iPreviousLengthOfLog + sbLog.Length);
+                                // before this flush plus the UTF-8 bytes already built, as
+                                // File.AppendText writes UTF-8. For example, with a 1000-byte
+                                // file and a first line of 60 bytes, the second entry's offset
+                                // is 1060.
+                                al.Add(iPreviousLengthOfLog + Encoding.UTF8.GetByteCount(sbLog.ToString()));
                                 htStreamOffSetsMilestone[le.strMilestoneName] = al;
                             }
                             else
                             {
                                 ArrayList al = new ArrayList();
-                                al.Add(iPreviousLengthOfLog + sbLog.Length);
+                                al.Add(iPreviousLengthOfLog + Encoding.UTF8.GetByteCount(sbLog.ToString()));
                                 htStreamOffSetsMilestone.Add(le.strMilestoneName, al);
                             }
                         }
@@ -476,7 +486,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                         {
                             try
                             {
-                                alStreamOffSetsFailedTo.Add(iPreviousLengthOfLog + sbLog.Length);
+                                alStreamOffSetsFailedTo.Add(iPreviousLengthOfLog + Encoding.UTF8.GetByteCount(sbLog.ToString()));
                             }
                             catch (Exception e)
                             {
@@ -487,7 +497,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                         {
                             try
                             {
-                                alStreamOffSetsException.Add(iPreviousLengthOfLog + sbLog.Length);
+                                alStreamOffSetsException.Add(iPreviousLengthOfLog + Encoding.UTF8.GetByteCount(sbLog.ToString()));
                             }
                             catch (Exception e)
                             {

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Threading;
 using NUnit.Framework;
 using Setup_psIMAlert_1_0_Std_x64_ENU;
 
@@ -30,6 +32,67 @@ namespace Setup.Tests
                 StringAssert.Contains(" Test plain line", strText);
                 CollectionAssert.AreEqual(new[] { iFailed.ToString() }, File.ReadAllLines(CTrace.strLogFName + ":FailedTo"));
                 CollectionAssert.AreEqual(new[] { iException.ToString() }, File.ReadAllLines(CTrace.strLogFName + ":Exception"));
+            }
+            finally
+            {
+                CTrace.bLogging = false;
+                CTrace.strLogFName = strSavedLog;
+                Directory.Delete(strDir, true);
+            }
+        }
+
+        [Test]
+        public void Flush_FromSeveralThreadsIndexesEveryLineStart()
+        {
+            string strDir = TestHelpers.strNewTempDir();
+            string strSavedLog = CTrace.strLogFName;
+            try
+            {
+                CTrace.strLogFName = strDir + "/Trace.log";
+                CTrace.bLogging = true;
+                ThreadStart ts = delegate
+                {
+                    for (int i = 0; i < 300; i++)
+                    {
+                        CTrace.vLogMaster("Test", "Failed to do step " + i);
+                        CTrace.vLogMasterFlushToDisk();
+                    }
+                };
+                Thread t1 = new Thread(ts), t2 = new Thread(ts);
+                t1.Start(); t2.Start(); t1.Join(); t2.Join();
+
+                byte[] ab = File.ReadAllBytes(CTrace.strLogFName);
+                List<string> lstStarts = new List<string>();
+                for (int i = 0; i < ab.Length; i++)
+                {
+                    if (i == 0 || ab[i - 1] == '\n') lstStarts.Add(i.ToString());
+                }
+                CollectionAssert.AreEquivalent(lstStarts, File.ReadAllLines(CTrace.strLogFName + ":FailedTo"));
+            }
+            finally
+            {
+                CTrace.bLogging = false;
+                CTrace.strLogFName = strSavedLog;
+                Directory.Delete(strDir, true);
+            }
+        }
+
+        [Test]
+        public void Shutdown_WritesLinesQueuedDuringTheWritersLastSleep()
+        {
+            string strDir = TestHelpers.strNewTempDir();
+            string strSavedLog = CTrace.strLogFName;
+            try
+            {
+                CTrace.strLogFName = strDir + "/Trace.log";
+                CTrace.bLogging = true;
+                CTrace.hrInit();
+                // The writer has flushed once and sleeps for 4 seconds.
+                Thread.Sleep(500);
+                CTrace.vLogMaster("Test", "last line");
+                CTrace.hrShutdown();
+
+                StringAssert.Contains(" Test last line", File.ReadAllText(CTrace.strLogFName));
             }
             finally
             {
