@@ -187,22 +187,25 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
 
                         // Redirect StdOut and StdErr so they can be logged
                         process.StartInfo.RedirectStandardOutput = true;
-                        // Both streams are read only after the process exits and are logged for
-                        // diagnosis. The exit code is logged but never acted on.
+                        // Both streams are read while the process runs, StdErr in the background,
+                        // so a full pipe never blocks it; they are logged for diagnosis. The exit
+                        // code is logged but never acted on.
                         process.StartInfo.RedirectStandardError = true;
                         process.StartInfo.UseShellExecute = false;
     
                         process.Start();
                         vLog("vGetToplogy() Process Id: " + process.Id);
+                        System.Threading.Tasks.Task<string> tStdErr = process.StandardError.ReadToEndAsync();
+                        string Output = process.StandardOutput.ReadToEnd();
                         process.WaitForExit();
 
                         //Show results
                         //Log the process exit stuff..
                         vLog("vGetToplogy() LCSCMD.EXE Outcome: " + process.ExitCode);
-                        string Output = process.StandardOutput.ReadToEnd();
                         vLog("vGetToplogy() LCSCMD.EXE StdOut: " + Output);
-                        string p_s2 = process.StandardError.ReadToEnd();
+                        string p_s2 = tStdErr.Result;
                         vLog("vGetToplogy() LCSCMD.EXE StdErr: " + p_s2);
+                        process.Close();
 
                         // If this read fails, the catch below leaves strXml unchanged.
                         strXml = File.ReadAllText(strXmlPath);
@@ -325,9 +328,8 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                         }
 
                         // A pool whose FQDN is this machine's own name marks a Standard Edition
-                        // install. The flag is reassigned for every pool parsed, so the last pool
-                        // that parses without error decides it.
-                        bIsStandardEdition = (PoolFQDN.ToLower() == strLoacalMachineFqdn.ToLower());
+                        // install. Once a pool has set it, a later pool does not clear it.
+                        bIsStandardEdition |= (PoolFQDN.ToLower() == strLoacalMachineFqdn.ToLower());
                     }
                     catch (Exception exp)
                     {
@@ -404,12 +406,15 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
 
                 Process process = Process.Start(processStartInfo);
                 vLog("Fetch() Process Id: " + process.Id);
+                // StdErr is read in the background while StdOut is read here, so a full pipe
+                // never blocks the export.
+                System.Threading.Tasks.Task<string> tStdErr = process.StandardError.ReadToEndAsync();
                 string strOutput = process.StandardOutput.ReadToEnd();
-                string strError = process.StandardError.ReadToEnd();
                 process.WaitForExit();
                 vLog("Fetch() Powershell.exe Outcome: " + process.ExitCode);
                 vLog("Fetch() Powershell.exe StdOut: " + strOutput);
-                vLog("Fetch() Powershell.exe StdErr: " + strError);
+                vLog("Fetch() Powershell.exe StdErr: " + tStdErr.Result);
+                process.Close();
 
                 string strPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) +
                                  "\\" + "Fabrikam Works" +

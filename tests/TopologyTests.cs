@@ -48,20 +48,28 @@ namespace Setup.Tests
             }
         }
 
-        [Test]
+        // The fakes write more than a pipe holds; a hang in Fetch fails the test here.
+        [Test, Timeout(30000)]
         public void Fetch_LcsExportsParsesAndSaves()
         {
             TestHelpers.vSetKey(TestHelpers.strRtcKey, "Server", "Test", "Type", "Standard", "Version", "2.0.6362.0");
             TestHelpers.vSetKey(strLcsCmdKey, "InstallDir", TestHelpers.strFakesPath + "/");
+            string strFqdn = CTopology.strGetLoacalMachineFqdn();
+            Environment.SetEnvironmentVariable("LCSCMD_TEST_FQDN", strFqdn);
             CTopology.strDefaultSipDomain = null;
+            CTopology.strThisPoolFqdn = null;
+            CTopology.bIsStandardEdition = false;
 
             CTopology.CreateInstance().Fetch();
 
             Assert.AreEqual("sip.example.test", CTopology.strDefaultSipDomain);
             StringAssert.Contains("MSFT_SIPDomainData", File.ReadAllText(strTopology));
+            // This machine's pool comes first; the pool after it does not undo Standard Edition.
+            Assert.AreEqual(strFqdn, CTopology.strThisPoolFqdn);
+            Assert.IsTrue(CTopology.bIsStandardEdition);
         }
 
-        [Test]
+        [Test, Timeout(30000)]
         public void Fetch_LyncExportsThroughPowershellAndSaves()
         {
             TestHelpers.vSetKey(TestHelpers.strRtcKey, "Server", "Test", "Type", "Standard", "Version", "4.0.7577.0");
