@@ -292,7 +292,9 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                             vLog(RoutineName, "Forest: " + forest.Name);
                             vLog(RoutineName, "Root Domain: " + forest.RootDomain.Name);
 
-                            _deImRootConfig = new DirectoryEntry("LDAP://CN=RTC Service,CN=Microsoft,CN=System," + forest.RootDomain.Name);
+                            // The root domain's DNS name becomes its DN, e.g. "corp.example" gives
+                            // "DC=corp,DC=example".
+                            _deImRootConfig = new DirectoryEntry("LDAP://CN=RTC Service,CN=Microsoft,CN=System,DC=" + forest.RootDomain.Name.Replace(".", ",DC="));
 
                             hr = hrExistsDe(_deImRootConfig, out bExists);
 
@@ -560,6 +562,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                     deSearch.PropertiesToLoad.Add("msRTCSIP-PrimaryUserAddress");
                     deSearch.PropertiesToLoad.Add("distinguishedName");
                     deSearch.PropertiesToLoad.Add("samAccountName");
+                    deSearch.PropertiesToLoad.Add("displayName");
 
 
                     SearchResultCollection src = deSearch.FindAll();
@@ -597,11 +600,11 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                                 vLog("hrGetMailboxesOnExchangeServer", " SamAccountName: " + strAccount);
                             }
 
-                            iCount = sr.Properties["dispayName"].Count;
+                            iCount = sr.Properties["displayName"].Count;
 
                             if (iCount > 0)
                             {
-                                strDisp = sr.Properties["dispayName"][0].ToString();
+                                strDisp = sr.Properties["displayName"][0].ToString();
                                 vLog("hrGetMailboxesOnExchangeServer", " DispayName: " + strDisp);
                             }
 
@@ -616,6 +619,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                             }
 
                         }
+                        src.Dispose();
                     }
                 }
             }
@@ -871,6 +875,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                     }
                 
                 } while (!bEndOfMultiValueAttribute);
+                deSearch.Dispose();
 
             }
             catch (System.Exception ex)
@@ -1165,6 +1170,8 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                         }
                     }
                 }
+                results.Dispose();
+                deSearch.Dispose();
             }
             catch (System.Exception ex)
             {
@@ -1234,6 +1241,8 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                         de.DeleteTree();
                     }
                 }
+                results.Dispose();
+                deSearch.Dispose();
             }
             catch (System.Exception ex)
             {

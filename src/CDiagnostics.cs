@@ -169,6 +169,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 string strRtcSrvExe = (string)sk1.GetValue("ImagePath");
                 if (strRtcSrvExe == null)
                 {
+                    sk1.Close();
                     return 502; // return Not Found
                 }
 
@@ -180,6 +181,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 if (File.Exists(strRtcSrvExe) == false)
                 {
                     vLog("hrGetMicrosoftOcsVersion() Failed to find file at the file path from the registy.");
+                    sk1.Close();
                     return 503; // file not found
                 }
 
@@ -234,6 +236,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 if (strRunTimeVersion == null)
                 {
                     vLog("hrGetPowershellVersion() Fail to get registry value 'RuntimeVersion' from HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\PowerShell\\1\\PowerShellEngine.");
+                    sk1.Close();
                     return 502; // return Not Found
                 }
 
@@ -241,6 +244,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 if (strPowershellExe == null)
                 {
                     vLog("hrGetPowershellVersion() Fail to get registry value 'ApplicationBase' from HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\PowerShell\\1\\PowerShellEngine.");
+                    sk1.Close();
                     return 502; // return Not Found
                 }
                 // ApplicationBase is a folder, e.g. "C:\Windows\System32\WindowsPowerShell\v1.0"
@@ -250,6 +254,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 if (File.Exists(strPowershellExe) == false)
                 {
                     vLog("hrGetPowershellVersion() Fail to find file at the file path from the registy.");
+                    sk1.Close();
                     return 503; // file not found
                 }
 
@@ -393,6 +398,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 strServiceAccount = (string)sk1.GetValue("ObjectName");
                 if (strServiceAccount == null)
                 {
+                    sk1.Close();
                     return 502; // return Not Found
                 }
 
