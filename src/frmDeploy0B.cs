@@ -397,12 +397,13 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 // the shell.
                 proc.StartInfo.UseShellExecute = false;
                 proc.Start();
+                proc.Dispose();
             }
             catch (Exception exc)
             {
                 // Errors starting the viewer are shown to the user rather than logged.
                 MessageBox.Show(" " + exc + " " + exc.Message);
-                if (exc.InnerException != null) MessageBox.Show(" " + exc.Message);
+                if (exc.InnerException != null) MessageBox.Show(" " + exc.InnerException.Message);
             }
 
 

@@ -363,9 +363,9 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 if (bRemoveSoftwareFirst)
                 {
                     _vRemoveSoftware = new Trigger(vRemoveSoftware);
-                    // BeginInvoke queues removal behind Load on the message loop, so the form is
-                    // shown before removal starts.
-                    this.BeginInvoke(_vRemoveSoftware);
+                    // Removal runs on its own thread, as install does, so the form stays
+                    // responsive and shows its progress while the earlier version is removed.
+                    new Thread(new ThreadStart(_vRemoveSoftware)).Start();
                 }
                 else if (bInstall)
                 {
@@ -477,7 +477,10 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
             int iBack = 0;
             try
             {
-                string strNameSource = "Configure-psIMAlert-1-0-Std-x64-ENU.exe";
+                // The installed tool's full path, the file vFinished checks; a bare name would be
+                // looked up in setup's own current folder.
+                string strNameSource = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles).Replace(" (x86)", "") +
+                    @"\Northwind Software\psIMAlert\Configure-psIMAlert-1-0-Std-x64-ENU.exe";
                 // ngen is taken from the running CLR's directory, so native images match that
                 // runtime.
                 string strNameTarget = System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory() + "\\ngen.exe";
@@ -596,7 +599,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                         if (!bFinishedRemove)
                         {
                             pbUninstall.Value = iValue;
-                            pbInstalling.Maximum = iMax;
+                            pbUninstall.Maximum = iMax;
                         }
                     }
                     else
@@ -624,18 +627,22 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
         /// </summary>
         private void vRemoveSoftware()
         {
-            // Runs on the UI thread, posted by BeginInvoke from Load. Install starts only after
-            // removal returns, because the same MSI cache path is reused by vInstallSoftware.
+            // Runs on a worker thread started by Load and reaches the form only through Invoke.
+            // Install starts only after removal returns, because the same MSI cache path is
+            // reused by vInstallSoftware.
             try
             {
                 // show progress
                 Thread tMonitor = new Thread(new ThreadStart(vMonitorUnInstall));
                 tMonitor.Start();
 
-                pbInstalling.Visible = false;
-                lbInstall.Visible = false;
-                pbUninstall.Visible = true;
-                lbRemoveSoftware.Visible = true;
+                this.Invoke((MethodInvoker)delegate
+                {
+                    pbInstalling.Visible = false;
+                    lbInstall.Visible = false;
+                    pbUninstall.Visible = true;
+                    lbRemoveSoftware.Visible = true;
+                });
 
                 // Folder: Cache
                 try
@@ -685,14 +692,17 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
 
                 this.Invoke(_vUpdateProgress, new object[3] { 0, 100, 100 });
 
-                pbInstalling.Visible = true;
-                lbInstall.Visible = true;
+                this.Invoke((MethodInvoker)delegate
+                {
+                    pbInstalling.Visible = true;
+                    lbInstall.Visible = true;
+                });
 
                 // Set only after removal returns. This ends the vMonitorUnInstall polling loop and
                 // makes vUpdateProgress ignore further type 0 updates.
                 bFinishedRemove = true;
 
-                // Install runs on a worker thread so that its Invoke calls can reach this UI
+                // Install runs on a worker thread of its own, and its Invoke calls reach the UI
                 // thread.
                 tInstall = new Thread(new ThreadStart(vInstallSoftware));
                 tInstall.Start();
@@ -875,25 +885,25 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                     strTarget = strProgramPath + @"\website\bin\IMAlertsStudioWebAccess.dll";
                     if (!File.Exists(strTarget))
                     {
-                        this.Invoke(_vUpdateProgress, new object[3] { 1, 30, 100 });
+                        this.Invoke(_vUpdateProgress, new object[3] { 0, 30, 100 });
                     }
 
                     strTarget = strProgramPath + @"\website\jscripts\tiny_mce\tiny_mce.js";
                     if (!File.Exists(strTarget))
                     {
-                        this.Invoke(_vUpdateProgress, new object[3] { 1, 40, 100 });
+                        this.Invoke(_vUpdateProgress, new object[3] { 0, 40, 100 });
                     }
 
                     strTarget = strProgramPath + @"\website\images\LyncBackground.jpg";
                     if (!File.Exists(strTarget))
                     {
-                        this.Invoke(_vUpdateProgress, new object[3] { 1, 50, 100 });
+                        this.Invoke(_vUpdateProgress, new object[3] { 0, 50, 100 });
                     }
 
                     strTarget = strProgramPath + @"\website\templates\Agreement.html";
                     if (!File.Exists(strTarget))
                     {
-                        this.Invoke(_vUpdateProgress, new object[3] { 1, 55, 100 });
+                        this.Invoke(_vUpdateProgress, new object[3] { 0, 55, 100 });
                     }
 
                     Thread.Sleep(1000);
@@ -1071,14 +1081,17 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 startExeU.Start();
                 vLog("hrInstallUtil() Process Id: " + startExeU.Id);
 
+                // StdErr is read in the background while StdOut is read here, so InstallUtil's
+                // verbose output never fills a pipe and blocks it.
+                System.Threading.Tasks.Task<string> tStdErr = startExeU.StandardError.ReadToEndAsync();
+                string strOut = startExeU.StandardOutput.ReadToEnd();
                 startExeU.WaitForExit();
                 iBack = startExeU.ExitCode;
                 vLog("hrInstallUtil() Exitcode:" + iBack);
 
-                string strOut = startExeU.StandardOutput.ReadToEnd();
                 vLog("hrInstallUtil() Out:" + strOut);
 
-                string strErr = startExeU.StandardError.ReadToEnd();
+                string strErr = tStdErr.Result;
                 vLog("hrInstallUtil() Out:" + strErr);
 
                 // dump log to event viewer
@@ -1125,7 +1138,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 ProcessStartInfo p = new ProcessStartInfo("notepad.exe", CTrace.strLogFName);
                 p.WorkingDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System);
                 p.UseShellExecute = false;
-                Process.Start(p);
+                Process.Start(p).Dispose();
             }
             catch (Exception exc)
             {

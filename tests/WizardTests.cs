@@ -267,9 +267,21 @@ namespace Setup.Tests
                 TestHelpers.ctl<Button>(frmUpgrade, "btnUpgrade").PerformClick();
                 return true;
             });
+            // The fake msiexec's removal takes two seconds; the page keeps running meanwhile.
+            string strPath = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", TestHelpers.strFakesPath + ":" + strPath);
+            Environment.SetEnvironmentVariable("MSIEXEC_TEST_DIR", strTempDir);
+            bool bSeenRemoving = false;
+            Timer tmrRemoving = new Timer();
+            tmrRemoving.Interval = 50;
+            tmrRemoving.Tick += delegate { bSeenRemoving |= File.Exists(Path.Combine(strTempDir, "removing")); };
+            tmrRemoving.Start();
             using (frmDeploy0D frm = frmInstall())
             {
                 tmr.Dispose();
+                tmrRemoving.Dispose();
+                Environment.SetEnvironmentVariable("PATH", strPath);
+                Assert.IsTrue(bSeenRemoving, "the page did not run while the earlier version was removed");
                 Assert.AreEqual("0.9.1", strCurrent);
                 Assert.AreEqual(Application.ProductVersion, strThis);
                 Assert.IsTrue(TestHelpers.ctl<ProgressBar>(frm, "pbUninstall").Visible);
