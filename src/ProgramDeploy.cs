@@ -143,6 +143,8 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
             {
                 vLog(strMethodName + "() Failed to handle master application exception. Exception. More informatin: " + e.Message);
                 rc = 501;
+                // The writer is closed here too, so a failed write does not keep the file open.
+                try { sw.Close(); } catch (Exception) { }
                 goto CLEANUP;
             }
 
@@ -386,10 +388,10 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                        if (ace.IdentityReference.Value.ToString() == "Everyone" || securityIdentfier.IsWellKnown(WellKnownSidType.WorldSid))
                        {
                            bSetEveryoneFolderPermission = true;
-                           if (ace.FileSystemRights != FileSystemRights.FullControl ||
-                               ace.InheritanceFlags != (System.Security.AccessControl.InheritanceFlags.ObjectInherit | System.Security.AccessControl.InheritanceFlags.ContainerInherit))
+                           if (ace.FileSystemRights != (FileSystemRights.ReadAndExecute | FileSystemRights.Write | FileSystemRights.Synchronize) ||
+                               ace.InheritanceFlags != System.Security.AccessControl.InheritanceFlags.ContainerInherit)
                            {
-                               vLog("Main() Warning: EVERYONE permission is not set to FULL CONTROL on log file path.");
+                               vLog("Main() Warning: EVERYONE permission is not set to READ and WRITE on the folders of the log file path.");
                            }
                        }
                    }
@@ -397,10 +399,12 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                    {
                        vLog("Main() About to set WRITE permission for EVERYONE on LogPath.");
 
-                       // Add the FileSystemAccessRule to the security settings. 
+                       // Add the FileSystemAccessRule to the security settings. Everyone may read the
+                       // folders and add files and folders to them; files inherit nothing from this
+                       // rule, so what others wrote cannot be changed.
                        SecurityIdentifier sidEveryone = new SecurityIdentifier(WellKnownSidType.WorldSid, null );
-                       FileSystemAccessRule accessRule = new FileSystemAccessRule(sidEveryone, FileSystemRights.FullControl, 
-                               (System.Security.AccessControl.InheritanceFlags.ObjectInherit | System.Security.AccessControl.InheritanceFlags.ContainerInherit),
+                       FileSystemAccessRule accessRule = new FileSystemAccessRule(sidEveryone, FileSystemRights.ReadAndExecute | FileSystemRights.Write, 
+                               System.Security.AccessControl.InheritanceFlags.ContainerInherit,
                                PropagationFlags.None, AccessControlType.Allow);
                        directorySecurity.AddAccessRule(accessRule);
 
@@ -448,10 +452,10 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                    if (ace.IdentityReference.Value.ToString() == "Everyone")
                    {
                        bSetEveryoneFolderPermission = true;
-                       if (ace.FileSystemRights != FileSystemRights.FullControl ||
-                           ace.InheritanceFlags != (System.Security.AccessControl.InheritanceFlags.ObjectInherit | System.Security.AccessControl.InheritanceFlags.ContainerInherit))
+                       if (ace.FileSystemRights != (FileSystemRights.ReadAndExecute | FileSystemRights.Write | FileSystemRights.Synchronize) ||
+                           ace.InheritanceFlags != System.Security.AccessControl.InheritanceFlags.ContainerInherit)
                        {
-                           vLog("Main() Warning: EVERYONE permission is not set to FULL CONTROL.");
+                           vLog("Main() Warning: EVERYONE permission is not set to READ and WRITE on the folders.");
                        }
                    }
                }
@@ -459,10 +463,12 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                {
                    vLog("Main() About to set WRITE permission for EVERYONE on ProgramData path.");
 
-                   // Add the FileSystemAccessRule to the security settings. 
+                   // Add the FileSystemAccessRule to the security settings. Everyone may read the
+                   // folders and add files and folders to them; files inherit nothing from this
+                   // rule, so what others wrote cannot be changed.
                    SecurityIdentifier sidEveryone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-                   FileSystemAccessRule accessRule = new FileSystemAccessRule(sidEveryone, FileSystemRights.FullControl,
-                           (System.Security.AccessControl.InheritanceFlags.ObjectInherit | System.Security.AccessControl.InheritanceFlags.ContainerInherit),
+                   FileSystemAccessRule accessRule = new FileSystemAccessRule(sidEveryone, FileSystemRights.ReadAndExecute | FileSystemRights.Write,
+                           System.Security.AccessControl.InheritanceFlags.ContainerInherit,
                            PropagationFlags.None, AccessControlType.Allow);
                    directorySecurity.AddAccessRule(accessRule);
                    directoryInfo.SetAccessControl(directorySecurity);
