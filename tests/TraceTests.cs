@@ -11,95 +11,79 @@ namespace Setup.Tests
     [TestFixture]
     public class TraceTests
     {
+        string strDir;
+        string strSavedLog;
+
+        /// <summary>Each test logs into Trace.log in a new temp folder.</summary>
+        [SetUp]
+        public void SetUp()
+        {
+            strDir = TestHelpers.strNewTempDir();
+            strSavedLog = CTrace.strLogFName;
+            CTrace.strLogFName = strDir + "/Trace.log";
+        }
+
+        [TearDown]
+        public void TearDown()
+        {
+            CTrace.bLogging = false;
+            CTrace.strLogFName = strSavedLog;
+            Directory.Delete(strDir, true);
+        }
+
         [Test]
         public void Flush_WritesQueuedLinesAndIndexesFailuresAndExceptions()
         {
-            string strDir = TestHelpers.strNewTempDir();
-            string strSavedLog = CTrace.strLogFName;
-            try
-            {
-                CTrace.strLogFName = strDir + "/Trace.log";
-                File.WriteAllText(CTrace.strLogFName, "earlier line\n");
-                CTrace.bLogging = true;
-                CTrace.vLogMaster("Test", "plain line");
-                CTrace.vLogMaster("Test", "Failed to open the thing");
-                CTrace.vLogMaster("Test", "Exception. More information");
-                CTrace.vLogMasterFlushToDisk();
+            CTrace.bLogging = true;
+            File.WriteAllText(CTrace.strLogFName, "earlier line\n");
+            CTrace.vLogMaster("Test", "plain line");
+            CTrace.vLogMaster("Test", "Failed to open the thing");
+            CTrace.vLogMaster("Test", "Exception. More information");
+            CTrace.vLogMasterFlushToDisk();
 
-                string strText = File.ReadAllText(CTrace.strLogFName);
-                int iFailed = strText.LastIndexOf('\n', strText.IndexOf("Failed to open the thing")) + 1;
-                int iException = strText.LastIndexOf('\n', strText.IndexOf("Exception. More information")) + 1;
-                StringAssert.Contains(" Test plain line", strText);
-                CollectionAssert.AreEqual(new[] { iFailed.ToString() }, File.ReadAllLines(CTrace.strLogFName + ":FailedTo"));
-                CollectionAssert.AreEqual(new[] { iException.ToString() }, File.ReadAllLines(CTrace.strLogFName + ":Exception"));
-            }
-            finally
-            {
-                CTrace.bLogging = false;
-                CTrace.strLogFName = strSavedLog;
-                Directory.Delete(strDir, true);
-            }
+            string strText = File.ReadAllText(CTrace.strLogFName);
+            int iFailed = strText.LastIndexOf('\n', strText.IndexOf("Failed to open the thing")) + 1;
+            int iException = strText.LastIndexOf('\n', strText.IndexOf("Exception. More information")) + 1;
+            StringAssert.Contains(" Test plain line", strText);
+            CollectionAssert.AreEqual(new[] { iFailed.ToString() }, File.ReadAllLines(CTrace.strLogFName + ":FailedTo"));
+            CollectionAssert.AreEqual(new[] { iException.ToString() }, File.ReadAllLines(CTrace.strLogFName + ":Exception"));
         }
 
         [Test]
         public void Flush_FromSeveralThreadsIndexesEveryLineStart()
         {
-            string strDir = TestHelpers.strNewTempDir();
-            string strSavedLog = CTrace.strLogFName;
-            try
+            CTrace.bLogging = true;
+            ThreadStart ts = delegate
             {
-                CTrace.strLogFName = strDir + "/Trace.log";
-                CTrace.bLogging = true;
-                ThreadStart ts = delegate
+                for (int i = 0; i < 300; i++)
                 {
-                    for (int i = 0; i < 300; i++)
-                    {
-                        CTrace.vLogMaster("Test", "Failed to do step " + i);
-                        CTrace.vLogMasterFlushToDisk();
-                    }
-                };
-                Thread t1 = new Thread(ts), t2 = new Thread(ts);
-                t1.Start(); t2.Start(); t1.Join(); t2.Join();
-
-                byte[] ab = File.ReadAllBytes(CTrace.strLogFName);
-                List<string> lstStarts = new List<string>();
-                for (int i = 0; i < ab.Length; i++)
-                {
-                    if (i == 0 || ab[i - 1] == '\n') lstStarts.Add(i.ToString());
+                    CTrace.vLogMaster("Test", "Failed to do step " + i);
+                    CTrace.vLogMasterFlushToDisk();
                 }
-                CollectionAssert.AreEquivalent(lstStarts, File.ReadAllLines(CTrace.strLogFName + ":FailedTo"));
-            }
-            finally
+            };
+            Thread t1 = new Thread(ts), t2 = new Thread(ts);
+            t1.Start(); t2.Start(); t1.Join(); t2.Join();
+
+            byte[] ab = File.ReadAllBytes(CTrace.strLogFName);
+            List<string> lstStarts = new List<string>();
+            for (int i = 0; i < ab.Length; i++)
             {
-                CTrace.bLogging = false;
-                CTrace.strLogFName = strSavedLog;
-                Directory.Delete(strDir, true);
+                if (i == 0 || ab[i - 1] == '\n') lstStarts.Add(i.ToString());
             }
+            CollectionAssert.AreEquivalent(lstStarts, File.ReadAllLines(CTrace.strLogFName + ":FailedTo"));
         }
 
         [Test]
         public void Shutdown_WritesLinesQueuedDuringTheWritersLastSleep()
         {
-            string strDir = TestHelpers.strNewTempDir();
-            string strSavedLog = CTrace.strLogFName;
-            try
-            {
-                CTrace.strLogFName = strDir + "/Trace.log";
-                CTrace.bLogging = true;
-                CTrace.hrInit();
-                // The writer has flushed once and sleeps for 4 seconds.
-                Thread.Sleep(500);
-                CTrace.vLogMaster("Test", "last line");
-                CTrace.hrShutdown();
+            CTrace.bLogging = true;
+            CTrace.hrInit();
+            // The writer has flushed once and sleeps for 4 seconds.
+            Thread.Sleep(500);
+            CTrace.vLogMaster("Test", "last line");
+            CTrace.hrShutdown();
 
-                StringAssert.Contains(" Test last line", File.ReadAllText(CTrace.strLogFName));
-            }
-            finally
-            {
-                CTrace.bLogging = false;
-                CTrace.strLogFName = strSavedLog;
-                Directory.Delete(strDir, true);
-            }
+            StringAssert.Contains(" Test last line", File.ReadAllText(CTrace.strLogFName));
         }
 
         [Test]
