@@ -820,7 +820,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
 
                     foreach (string attributeName in sr.Properties.PropertyNames)
                     {
-                        vLog(RoutineName, "Atribute: " + attributeName.ToString());
+                        vLog(RoutineName, "Atribute: " + attributeName);
                     }
 
                     // Step 2. Evaluate if data was returned.

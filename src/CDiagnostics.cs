@@ -433,8 +433,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
 
             try
             {
-                string strPathProgramFiles = (string)Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                string drive = Path.GetPathRoot(strPathProgramFiles);
+                string strPathProgramFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
                 // DriveInfo takes the root of the full path, and a UNC path throws
                 // ArgumentException, which is caught. AvailableFreeSpace is in bytes and honours
@@ -459,8 +458,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
 
             try
             {
-                string strPathProgramFiles = (string)Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                string drive = Path.GetPathRoot(strPathProgramFiles);
+                string strPathProgramFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
                 DriveInfo driveInfo = new DriveInfo(strPathProgramFiles);
                 strDriveFormat = driveInfo.DriveFormat;

@@ -121,21 +121,20 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
             // Write out exception logging
             try
             {
-                Exception e = objEx;
-                sw.Write(System.DateTime.Now.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss.fffff") + " Exception:" + System.Threading.Thread.CurrentThread.GetHashCode() + "Exception:" + e);
-                if (e.InnerException != null)
+                sw.Write(System.DateTime.Now.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss.fffff") + " Exception:" + System.Threading.Thread.CurrentThread.GetHashCode() + "Exception:" + objEx);
+                if (objEx.InnerException != null)
                 {
-                    sw.Write(System.DateTime.Now.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss.fffff") + " " + System.Threading.Thread.CurrentThread.GetHashCode() + "Inner Exception. More information: " + e.InnerException);
+                    sw.Write(System.DateTime.Now.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss.fffff") + " " + System.Threading.Thread.CurrentThread.GetHashCode() + "Inner Exception. More information: " + objEx.InnerException);
                 }
 
-                if (e.Source != null)
+                if (objEx.Source != null)
                 {
-                    sw.Write(System.DateTime.Now.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss.fffff") + " " + System.Threading.Thread.CurrentThread.GetHashCode() + "  Exception source: " + e.Source);
+                    sw.Write(System.DateTime.Now.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss.fffff") + " " + System.Threading.Thread.CurrentThread.GetHashCode() + "  Exception source: " + objEx.Source);
                 }
 
-                if (e.StackTrace != null)
+                if (objEx.StackTrace != null)
                 {
-                    sw.Write(System.DateTime.Now.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss.fffff") + " " + System.Threading.Thread.CurrentThread.GetHashCode() + " Exception StackTrace: " + e.StackTrace);
+                    sw.Write(System.DateTime.Now.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss.fffff") + " " + System.Threading.Thread.CurrentThread.GetHashCode() + " Exception StackTrace: " + objEx.StackTrace);
                 }
                 sw.Close();
             }
@@ -219,7 +218,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
            // Log runtime environment
            try
             {
-                string strAppName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name.ToString();
+                string strAppName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
                 string strAppVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 vLog("Main()  " + strAppName + " Version: " + strAppVersion);
                 string strImageRuntimeVersion = System.Reflection.Assembly.GetExecutingAssembly().ImageRuntimeVersion;
@@ -385,7 +384,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                    foreach (FileSystemAccessRule ace in directoryACL)
                    {
                        SecurityIdentifier securityIdentfier = (SecurityIdentifier)ace.IdentityReference.Translate(typeof(SecurityIdentifier));
-                       if (ace.IdentityReference.Value.ToString() == "Everyone" || securityIdentfier.IsWellKnown(WellKnownSidType.WorldSid))
+                       if (ace.IdentityReference.Value == "Everyone" || securityIdentfier.IsWellKnown(WellKnownSidType.WorldSid))
                        {
                            bSetEveryoneFolderPermission = true;
                            if (ace.FileSystemRights != (FileSystemRights.ReadAndExecute | FileSystemRights.Write | FileSystemRights.Synchronize) ||
@@ -449,7 +448,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                bool bSetEveryoneFolderPermission = false;
                foreach (FileSystemAccessRule ace in directoryACL)
                {
-                   if (ace.IdentityReference.Value.ToString() == "Everyone")
+                   if (ace.IdentityReference.Value == "Everyone")
                    {
                        bSetEveryoneFolderPermission = true;
                        if (ace.FileSystemRights != (FileSystemRights.ReadAndExecute | FileSystemRights.Write | FileSystemRights.Synchronize) ||

@@ -665,7 +665,6 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
             {
                 IntPtr dnsRecordListHandle = IntPtr.Zero;
                 IntPtr recordPtrWalker = IntPtr.Zero;
-                System.Collections.ArrayList results = new System.Collections.ArrayList();
                 // BYPASS_CACHE forces a fresh lookup each time instead of returning cached
                 // answers.
                 int dnsStatus = DnsQuery(ref strQuery,

@@ -203,8 +203,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                         //Log the process exit stuff..
                         vLog("vGetToplogy() LCSCMD.EXE Outcome: " + process.ExitCode);
                         vLog("vGetToplogy() LCSCMD.EXE StdOut: " + Output);
-                        string p_s2 = tStdErr.Result;
-                        vLog("vGetToplogy() LCSCMD.EXE StdErr: " + p_s2);
+                        vLog("vGetToplogy() LCSCMD.EXE StdErr: " + tStdErr.Result);
                         process.Close();
 
                         // If this read fails, the catch below leaves strXml unchanged.
@@ -239,7 +238,6 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 XmlDocument xml = new XmlDocument();
                 // If the export failed, strXml is null. This throws, and nothing is parsed or set.
                 xml.LoadXml(strXml);
-                XmlNamespaceManager nsm = new XmlNamespaceManager(xml.NameTable);
                 XmlNode xmlGlobal = xml.SelectSingleNode("/configData/level[@name='global']");
 
                 XmlNode xmlMSFT_SIPDomainData = xmlGlobal.SelectSingleNode("classes/class[@name='MSFT_SIPDomainData']");

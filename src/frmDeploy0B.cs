@@ -374,21 +374,12 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
         {
             try
             {
-                string sCmd;
-                string strLogFName;
-                string prog;
-
-                prog = "notepad.exe";
-                strLogFName = CTrace.strLogFName;
-
-                // The log path is passed as the whole argument string to the editor.
-                sCmd = strLogFName;
-
                 System.Diagnostics.ProcessStartInfo p = new System.Diagnostics.ProcessStartInfo();
                 System.Diagnostics.Process proc = new System.Diagnostics.Process();
 
-                p.Arguments = sCmd;
-                p.FileName = prog;
+                // The log path is passed as the whole argument string to the editor.
+                p.Arguments = CTrace.strLogFName;
+                p.FileName = "notepad.exe";
                 p.WorkingDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.System);
 
                 proc.EnableRaisingEvents = true;

@@ -30,7 +30,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
 				// The first argument tags each line with this form's name.
 				CTrace.vLogMaster("frmDeploy0C",s1);
 			}
-			catch (System.Exception excep)
+			catch (System.Exception)
 			{
 			}
 		}
@@ -101,7 +101,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
 				{
 					// Second place to look is the folder of the running assembly. This covers the
 					// case where setup is started from another working directory.
-					s1 = System.Reflection.Assembly.GetExecutingAssembly().Location.ToString();
+					s1 = System.Reflection.Assembly.GetExecutingAssembly().Location;
 					string strFN = System.IO.Path.GetDirectoryName(s1);
 					// Joined with a fixed backslash; the directory from GetDirectoryName has no
 					// trailing separator.
