@@ -684,9 +684,8 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 while (!(recordPtrWalker).Equals(IntPtr.Zero))
                 {
                     rec = (winSRVRecord)Marshal.PtrToStructure(recordPtrWalker, typeof(winSRVRecord));
-                    // Type 33 is SRV. Other record types in the answer, such as aliases, are
-                    // skipped.
-                    if (rec.wType == 33)
+                    // Other record types in the answer, such as aliases, are skipped.
+                    if (rec.wType == (short)QueryTypes.DNS_TYPE_SRV)
                     {
                         String strName = Marshal.PtrToStringAuto(rec.pNameExchange);
                         SRVRecord sr = new SRVRecord();

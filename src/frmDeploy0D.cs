@@ -780,9 +780,9 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                     @"\Northwind Software\psIMAlert";
                 vLog("vInstallSoftware() psIMALert ProgramFiles Folder: " + strProgramPath);
 
-                // When the version probe returns 0, the component is registered from the OCS2007R2
-                // subfolder rather than the product root.
-                if ((int)CDiagnostics.GetMicrosoftOcsVersion() == 0)
+                // When the version probe returns OCS2007R2, the component is registered from the
+                // OCS2007R2 subfolder rather than the product root.
+                if (CDiagnostics.GetMicrosoftOcsVersion() == CDiagnostics.RtcServerVersion.OCS2007R2)
                 {
                     strProgramPath += @"\OCS2007R2";
                 }
