@@ -59,13 +59,17 @@ namespace Setup.Tests
             }
         }
 
-        /// <summary>Shows the install page and waits for its install thread to reach vFinished.</summary>
+        /// <summary>
+        /// Shows the install page and waits for the last step of vFinished: the failure line, or the
+        /// full bar. Mono's Invoke at times runs vFinished on the install thread itself, so an
+        /// earlier step can show while the rest is still to come.
+        /// </summary>
         static frmDeploy0D frmInstall()
         {
             frmDeploy0D frm = new frmDeploy0D();
             frm.Show();
             Assert.IsTrue(TestHelpers.bPumpUntil(() =>
-                TestHelpers.ctl<Button>(frm, "btnNext").Visible || TestHelpers.ctl<Button>(frm, "btnViewLog").Visible, 60),
+                TestHelpers.ctl<Label>(frm, "label3").Visible || TestHelpers.ctl<ProgressBar>(frm, "pbInstalling").Value == 100, 60),
                 "install thread did not finish");
             return frm;
         }
