@@ -732,10 +732,10 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                         else
                         {
                             string strAccount = strGetAdProperty(de, "samAccountName");
-                            CRecipient sipAddress =
+                            CRecipient rcpMember =
                                 new CRecipient(strADDN, strAccount, strName, strUri);
 
-                            aMemberList.Add(strLower, sipAddress);
+                            aMemberList.Add(strLower, rcpMember);
                             vLog(RoutineName, "aMembers.Add completed successfully");
                         }
                     }

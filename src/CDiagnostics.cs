@@ -59,7 +59,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 // get values from registry
                 try
                 {
-                    CDiagnostics.RtcServerVersion tresult = CDiagnostics.RtcServerVersion.Unknown;
+                    CDiagnostics.RtcServerVersion rsvVersion = CDiagnostics.RtcServerVersion.Unknown;
                     // A missing key gives a null sk1, and a missing value gives null from
                     // GetValue. Either one throws on the next call and drops to the file check
                     // below.
@@ -81,25 +81,25 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                         {
                             case "2.0":
                                 strFriendlyVersion = "Live Communications Server 2005";
-                                tresult = CDiagnostics.RtcServerVersion.LCS;
+                                rsvVersion = CDiagnostics.RtcServerVersion.LCS;
                                 break;
                             case "3.0":
                                 strFriendlyVersion = "Office Communications Server 2007";
-                                tresult = CDiagnostics.RtcServerVersion.OCS2007;
+                                rsvVersion = CDiagnostics.RtcServerVersion.OCS2007;
                                 break;
                             case "3.5":
                                 strFriendlyVersion = "Office Communications Server 2007 R2 ";
-                                tresult = CDiagnostics.RtcServerVersion.OCS2007R2;
+                                rsvVersion = CDiagnostics.RtcServerVersion.OCS2007R2;
                                 break;
                             case "4.0":
                                 strFriendlyVersion = "Lync Server 2010";
-                                tresult = CDiagnostics.RtcServerVersion.LyncServer2010;
+                                rsvVersion = CDiagnostics.RtcServerVersion.LyncServer2010;
                                 break;
                             default:
                                 break;
                         }
                         vLog("GetRtcVersion()     RTC Server Version: " + strServerVersion + " (" + strFriendlyVersion + ")");
-                        return tresult;
+                        return rsvVersion;
                     } // using
                 }
                 catch (Exception exception)

@@ -242,9 +242,9 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                CDiagnostics.hrGetDriveFormatProgramsPath(out strDiskFormat);
                vLog("Main()      Prog Path Dsk Fmt: " + strDiskFormat);
 
-               long l;
-               CDiagnostics.hrGetFreeDiskSpaceProgramsPath(out l);
-               vLog("Main()   Prog Path Free Space: " + l);
+               long lProgFreeSpace;
+               CDiagnostics.hrGetFreeDiskSpaceProgramsPath(out lProgFreeSpace);
+               vLog("Main()   Prog Path Free Space: " + lProgFreeSpace);
 
                vLog("Main()  Volumes (Disk Drives)");
                foreach (string strDrive in Environment.GetLogicalDrives())
@@ -427,22 +427,22 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
            // Ensure ProgramData folder exists
            try
            {
-               string strLogFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\AlraVex\\" + strApplicationName;
+               string strDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\AlraVex\\" + strApplicationName;
                try
                {
-                   if (!Directory.Exists(strLogFolder))
+                   if (!Directory.Exists(strDataFolder))
                    {
-                       Directory.CreateDirectory(strLogFolder);
+                       Directory.CreateDirectory(strDataFolder);
                    }
                }
                catch (Exception e)
                {
-                   vLastResortStartupLogging("Main() Unable to create folder." + strLogFolder + " Exception: " + e);
-                   vLog("Main() Unable to create folder." + strLogFolder + " Exception: " + e);
+                   vLastResortStartupLogging("Main() Unable to create folder." + strDataFolder + " Exception: " + e);
+                   vLog("Main() Unable to create folder." + strDataFolder + " Exception: " + e);
                }
 
                // ProgramData folder permission
-               DirectoryInfo directoryInfo = new DirectoryInfo(strLogFolder);
+               DirectoryInfo directoryInfo = new DirectoryInfo(strDataFolder);
                DirectorySecurity directorySecurity = directoryInfo.GetAccessControl();
                AuthorizationRuleCollection directoryACL = directorySecurity.GetAccessRules(true, false, System.Type.GetType("System.Security.Principal.NTAccount"));
                bool bSetEveryoneFolderPermission = false;

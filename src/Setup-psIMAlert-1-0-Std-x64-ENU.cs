@@ -144,12 +144,12 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
         private static void vLogRoll(string strPath, string strBaseFileName, string strExt, int iGen)
         {
             string strFunctionName = "vLogRoll";
-            int iSourceGen = iGen;
-            int iDestinationGen = iGen - 1;
+            int iDestinationGen = iGen;
+            int iSourceGen = iGen - 1;
             try
             {
-                string strOldFName = strPath + "\\" + strBaseFileName + iDestinationGen + strExt;
-                string strNewFName = strPath + "\\" + strBaseFileName + iSourceGen + strExt;
+                string strOldFName = strPath + "\\" + strBaseFileName + iSourceGen + strExt;
+                string strNewFName = strPath + "\\" + strBaseFileName + iDestinationGen + strExt;
                 CTrace.vLastResortLog("Trace", strFunctionName + "() Log roll. OldFName: " + strOldFName + " New FileName: " + strNewFName);
                 if (System.IO.File.Exists(strOldFName))
                 {

@@ -42,7 +42,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
         public        static  string                     strThisPoolFqdn         = null;
         public        static  string                     strThisPoolSqlServerInstance = null;
         public        static  CTopologyLync              obTopologyLync          = null;
-        public        static  CTopologyOcs               obsTopologyOcs          = null;
+        public        static  CTopologyOcs               obTopologyOcs           = null;
         public        static  string                     strDefaultSipDomain     = null;
         public        static  string[]                   aServersInThisPool      = null;
                 
@@ -64,24 +64,24 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
             try
             {
                 // Get an object with information about this machine's IP properties
-                string strDomainUser = IPGlobalProperties.GetIPGlobalProperties().DomainName;
+                string strDomainName = IPGlobalProperties.GetIPGlobalProperties().DomainName;
                 // Format: machine.domain
-                string strHostUser = Dns.GetHostName();
+                string strHostName = Dns.GetHostName();
 
                 // Initialize
                 string strHostFQDN = null;
 
                 // Check we're not already an FQDN
-                if (!strHostUser.Contains(strDomainUser))
+                if (!strHostName.Contains(strDomainName))
                 {
                     // A bare host name gets the domain appended, e.g. "srv1" plus "corp.example"
                     // becomes "srv1.corp.example". A name that already contains the domain is used
                     // as it is.
-                    strHostFQDN = strHostUser + "." + strDomainUser;
+                    strHostFQDN = strHostName + "." + strDomainName;
                 }
                 else
                 {
-                    strHostFQDN = strHostUser;
+                    strHostFQDN = strHostName;
                 }
 
                 // Normalize

@@ -329,7 +329,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 // The height sum starts at the header plus one pixel, adds each row plus one
                 // pixel, then the horizontal scroll bar. With a 23 px header and two 22 px rows
                 // that gives 24 + 23 + 23 = 70, plus a 17 px scroll bar, so 87.
-                int rgHeigntTotal = dgvStatus.ColumnHeadersHeight + 1;
+                int iHeightTotal = dgvStatus.ColumnHeadersHeight + 1;
                 vLog("frmDeploy0B_Load() Header Height: " + dgvStatus.ColumnHeadersHeight);
 
                 // Cell selection is cleared so that no row shows as highlighted when the grid
@@ -341,18 +341,18 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                         dc.Selected = false;
                     }
 
-                    rgHeigntTotal += dr.Height + 1;
+                    iHeightTotal += dr.Height + 1;
 
                     vLog("frmDeploy0B_Load() Row Height: " + dr.Height);
 
                 }
 
-                rgHeigntTotal += SystemInformation.HorizontalScrollBarHeight;
+                iHeightTotal += SystemInformation.HorizontalScrollBarHeight;
 
-                vLog("frmDeploy0B_Load() Grid Height: " + rgHeigntTotal);
+                vLog("frmDeploy0B_Load() Grid Height: " + iHeightTotal);
                 // The height is capped at 210 px (3 * 70), below the 301 px set in the designer,
                 // so a long list scrolls instead of growing.
-                dgvStatus.Height = Math.Min(3 * 70, rgHeigntTotal);
+                dgvStatus.Height = Math.Min(3 * 70, iHeightTotal);
 
                 #endregion
 

@@ -96,34 +96,34 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
 				// A relative name resolves against the current working directory, not the
 				// program's folder. This check therefore finds a file only when setup is started
 				// from the folder that holds it.
-				string s1 = "license.rtf";
-				if (!System.IO.File.Exists(s1))
+				string strLicensePath = "license.rtf";
+				if (!System.IO.File.Exists(strLicensePath))
 				{
 					// Second place to look is the folder of the running assembly. This covers the
 					// case where setup is started from another working directory.
-					s1 = System.Reflection.Assembly.GetExecutingAssembly().Location;
-					string strFN = System.IO.Path.GetDirectoryName(s1);
+					strLicensePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+					string strAssemblyDir = System.IO.Path.GetDirectoryName(strLicensePath);
 					// Joined with a fixed backslash; the directory from GetDirectoryName has no
 					// trailing separator.
-					s1 = strFN + "\\license.rtf";
+					strLicensePath = strAssemblyDir + "\\license.rtf";
 				}
 				// Only reached when the file is in neither the working directory nor the assembly
 				// folder.
-				if (!System.IO.File.Exists(s1))
+				if (!System.IO.File.Exists(strLicensePath))
 				{
 					// Last place to look is the installed product folder.
 					// SpecialFolder.ProgramFiles gives the 32-bit Program Files folder when the
 					// process runs as 32-bit on 64-bit Windows, so the path depends on the process
 					// bitness.
-					s1 = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\Fabrikam Labs\\psIMAlert\\license.rtf";
+					strLicensePath = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\Fabrikam Labs\\psIMAlert\\license.rtf";
 				}
 				// The path from the last step may still be missing. Only an existing file is read.
-				if (System.IO.File.Exists(s1))
+				if (System.IO.File.Exists(strLicensePath))
 				{
 					// The Rtf setter throws if the file is not valid RTF. The outer catch then
 					// logs the error and the box stays empty. The built-in text is used only when
 					// no file is found at all, not when a file fails to load.
-					this.richTextBox1.Rtf = System.IO.File.ReadAllText(s1);
+					this.richTextBox1.Rtf = System.IO.File.ReadAllText(strLicensePath);
 				}
 				else
 				{
@@ -306,7 +306,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
 			// Managed components are released only on an explicit Dispose, not from the finalizer.
 			if( disposing )
 			{
-				// No code shown here assigns components, so this check guards against null.
+				// Nothing assigns components, so this check guards against null.
 				if(components != null)
 				{
 					// Releases any non-control components held by the container.

@@ -1022,13 +1022,13 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 if (File.Exists(strLogFile))
                 {
                     string[] saLines = File.ReadAllLines(strLogFile);
-                    int i2 = 0;
+                    int iLine = 0;
                     foreach (string strLine in saLines)
                     {
-                        i2++;
+                        iLine++;
                         // D2 pads the line number to at least two digits: 7 becomes "07", and 123
                         // stays "123".
-                        vLog("hrMSI() Line: " + i2.ToString("D2") + " " + strLine);
+                        vLog("hrMSI() Line: " + iLine.ToString("D2") + " " + strLine);
                     }
 
                     File.Delete(strLogFile);
@@ -1098,11 +1098,11 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
                 if (File.Exists(strLogFile))
                 {
                     string[] saLines = File.ReadAllLines(strLogFile);
-                    int i2 = 0;
+                    int iLine = 0;
                     foreach (string strLine in saLines)
                     {
-                        i2++;
-                        vLog("hrInstallUtil() Line: " + i2.ToString("D2") + " " + strLine);
+                        iLine++;
+                        vLog("hrInstallUtil() Line: " + iLine.ToString("D2") + " " + strLine);
                     }
 
                     File.Delete(strLogFile);
