@@ -130,7 +130,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
             }
             catch (System.Exception ex)
             {
-                vLog("hrGetForest", " Exception. More information: " + ex.Message);
+                vLog("hrGetDomains", " Exception. More information: " + ex.Message);
                 hr = 500;
             }
 
@@ -255,7 +255,7 @@ namespace Setup_psIMAlert_1_0_Std_x64_ENU
         /// <returns></returns>
         public static int hrGetImRootConfigContainer()
         {
-            string RoutineName = "hrGetExConfigContainer";
+            string RoutineName = "hrGetImRootConfigContainer";
             int hr = 0;
 
             //  Step 1. Lookup the IM config container for this domain.
